@@ -107,8 +107,9 @@ namespace EvvoTec {
 
         protected override void SetVisibleCore(bool value) {
             // This swallows the first attempt to show the form when starting hidden, so the window
-            // never flashes at boot. Later Show calls, from the tray, work normally.
-            if (startHidden && !shownOnce) { shownOnce = true; base.SetVisibleCore(false); }
+            // never flashes at boot. Later Show calls, from the tray, work normally. The handle and
+            // Load still come now, so the drives mount and the status refreshes at boot.
+            if (startHidden && !shownOnce) { shownOnce = true; CreateHandle(); OnLoad(EventArgs.Empty); base.SetVisibleCore(false); }
             else base.SetVisibleCore(value);
         }
         void ShowMe() { Show(); WindowState = FormWindowState.Normal; Activate(); }
