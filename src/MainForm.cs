@@ -389,7 +389,7 @@ namespace EvvoTec {
             l2.Font = new Font(Font, FontStyle.Bold);
             Controls.Add(l2);
 
-            lv2.View = View.Details; lv2.FullRowSelect = true; lv2.MultiSelect = false; lv2.HideSelection = false;
+            lv2.View = View.Details; lv2.FullRowSelect = true; lv2.MultiSelect = false; lv2.HideSelection = false; lv2.ShowItemToolTips = true;
             lv2.Columns.Add("Nome", 100);
             lv2.Columns.Add("Nuvem", 90);
             lv2.Columns.Add("Pasta no PC", 250);
