@@ -13,6 +13,15 @@ public class CloudTests
 
     static string State(MainForm f, int list, int row) { return Ui.Row(Ui.List(f, list), row)[3]; }
 
+    // The main window over one signed-in cloud, A on Z:.
+    static MainForm OpenWithA(bool paused)
+    {
+        Env.Reset();
+        Env.Remote("A");
+        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
+        return Ui.Open(paused);
+    }
+
     static void Select(MainForm f, int list, int row) { Ui.List(f, list).Items[row].Selected = true; }
 
     [Fact]
@@ -49,10 +58,7 @@ public class CloudTests
     [Fact]
     public void Drive_buttons_need_a_selection_Conectar_mounts_and_the_status_follows_the_drive()
     {
-        Env.Reset();
-        Env.Remote("A");
-        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
-        MainForm f = Ui.Open(paused: true);
+        MainForm f = OpenWithA(paused: true);
         using (Dialogs d = new Dialogs())
         {
             foreach (string b in new[] { "Conectar", "Desconectar", "Abrir no Explorer", "Remover" }) Ui.Click(f, b);
@@ -98,11 +104,8 @@ public class CloudTests
     [Fact]
     public void Sync_makes_a_baseline_then_carries_new_files_both_ways()
     {
-        Env.Reset();
-        Env.Remote("A");
-        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
+        MainForm f = OpenWithA(paused: false);
         string cloud = Path.Combine(P.DataDir, "cloud/A/EvvoTec");
-        MainForm f = Ui.Open(paused: false);
         File.WriteAllText(Path.Combine(P.LocalRoot, "pc.txt"), "pc");
         Assert.True(Ui.Until(() => File.Exists(Path.Combine(P.DataDir, "sync-A.init"))));
         Assert.True(File.Exists(Path.Combine(cloud, "pc.txt")));
@@ -119,11 +122,8 @@ public class CloudTests
     [Fact]
     public void Sync_answers_exit_code_2_with_a_resync_and_turns_red_after_two_failures()
     {
-        Env.Reset();
-        Env.Remote("A");
-        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
+        MainForm f = OpenWithA(paused: false);
         string listings = Path.Combine(Env.Home, ".cache/rclone/bisync");
-        MainForm f = Ui.Open(paused: false);
         Assert.True(Ui.Until(() => File.Exists(Path.Combine(P.DataDir, "sync-A.init"))));
         foreach (string l in Directory.GetFiles(listings)) File.Delete(l);
         Select(f, 1, 0);
@@ -143,11 +143,8 @@ public class CloudTests
     [Fact]
     public void Sync_buttons_ask_for_a_job_open_log_and_folder_and_pause_holds_the_loop()
     {
-        Env.Reset();
-        Env.Remote("A");
-        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
+        MainForm f = OpenWithA(paused: true);
         string log = Path.Combine(P.LogDir, "sync-A.log");
-        MainForm f = Ui.Open(paused: true);
         using (Dialogs d = new Dialogs())
         {
             Ui.Click(f, "Ver registro");
@@ -173,10 +170,7 @@ public class CloudTests
     [Fact]
     public void Tray_follows_the_jobs_the_window_hides_on_close_and_Sair_can_be_cancelled()
     {
-        Env.Reset();
-        Env.Remote("A");
-        Env.Write("conexoes.txt", "A\tdrive\tZ:\t0\t0");
-        MainForm f = Ui.Open(paused: true);
+        MainForm f = OpenWithA(paused: true);
         NotifyIcon tray = Ui.Get<NotifyIcon>(f, "tray");
         Assert.Equal(new[] { "Abrir", "Sincronizar tudo agora", "Pausar sincronização", "", "Sair" }, tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
         Assert.True(Ui.Until(() => tray.Text == "EvvoTec - sincronização pausada"));
