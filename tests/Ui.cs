@@ -34,7 +34,7 @@ static class Env
     {
         Run("pkill", "-f \"rclone.exe mount\"");
         foreach (string d in Directory.GetDirectories(Home, "EvvoTec*").Concat(new[] { P.DataDir, P.InstallDir, Work }))
-            if (Directory.Exists(d)) { foreach (string f in Directory.GetFiles(d, "*", SearchOption.AllDirectories)) File.SetAttributes(f, FileAttributes.Normal); Directory.Delete(d, true); }
+            if (Directory.Exists(d)) Directory.Delete(d, true);
         Directory.CreateDirectory(Work);
         Environment.CurrentDirectory = Work;
     }
