@@ -19,6 +19,7 @@ namespace EvvoTec
         List<Conf> confs = new List<Conf>();
         Random rnd = new Random();
         Timer timer = new Timer();
+        Font fTitulo = new Font("Segoe UI", 18f, FontStyle.Bold), fTexto = new Font("Segoe UI", 10f), fBotao = new Font("Segoe UI", 10f, FontStyle.Bold);
         int page;
         float t, tConf;
 
@@ -98,8 +99,8 @@ namespace EvvoTec
             string texto = page == 0
                 ? "Suas nuvens (Google Drive, OneDrive, Dropbox, Box, pCloud, Yandex) como unidades do Windows, e a pasta EvvoTec do PC sempre igual à da nuvem.\n\nSerá instalado em:\n" + P.InstallDir + "\n\nCom atalhos no Menu Iniciar e na Área de Trabalho."
                 : "Abra o programa para conectar a sua primeira nuvem.";
-            using (Font f1 = new Font("Segoe UI", 18f, FontStyle.Bold)) g.DrawString(titulo, f1, Brushes.White, 28, 28);
-            using (Font f2 = new Font("Segoe UI", 10f)) g.DrawString(texto, f2, Brushes.Gainsboro, new RectangleF(30, 80, 500, 200));
+            g.DrawString(titulo, fTitulo, Brushes.White, 28, 28);
+            g.DrawString(texto, fTexto, Brushes.Gainsboro, new RectangleF(30, 80, 500, 200));
 
             foreach (Conf c in confs)
             {
@@ -115,9 +116,8 @@ namespace EvvoTec
                 int a = (int)(b.Hover * 60);
                 Color cor = b.Primary ? Color.FromArgb(0, 120 + a / 2, 215 + a / 2) : Color.FromArgb(60 + a, 255, 255, 255);
                 using (SolidBrush br = new SolidBrush(cor)) g.FillRectangle(br, b.R);
-                using (Font f = new Font("Segoe UI", 10f, FontStyle.Bold))
                 using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                    g.DrawString(b.Text, f, Brushes.White, b.R, sf);
+                    g.DrawString(b.Text, fBotao, Brushes.White, b.R, sf);
             }
         }
     }
