@@ -46,7 +46,7 @@ namespace EvvoTec
                 // written only on first run, so an existing desktop.ini is never overwritten.
                 // Explorer reads desktop.ini only when the folder carries ReadOnly or System.
                 if (!File.Exists(ini)) {
-                    File.WriteAllText(ini, "[.ShellClassInfo]\r\nIconResource=" + InstalledExe + ",0\r\nInfoTip=Pasta sincronizada com a nuvem (EvvoTec)\r\n", Encoding.ASCII);
+                    File.WriteAllText(ini, "[.ShellClassInfo]\r\nIconResource=" + InstalledExe + ",0\r\nInfoTip=Pasta sincronizada com a nuvem (EvvoTec)\r\n", Encoding.Unicode);
                     File.SetAttributes(ini, FileAttributes.Hidden | FileAttributes.System);
                     File.SetAttributes(path, File.GetAttributes(path) | FileAttributes.ReadOnly);
                 }
