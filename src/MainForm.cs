@@ -304,7 +304,7 @@ namespace EvvoTec {
                 }
                 // The loop waits up to 30 seconds (60 checks x 500 ms) for the letter to appear.
                 // It stops early if rclone exits, and in that case the log tail explains why.
-                for (int i = 0; i < 60; i++) {
+                using (p) for (int i = 0; i < 60; i++) {
                     Thread.Sleep(500);
                     if (Directory.Exists(c.Letter + "\\")) {
                         BeginInvoke((Action)delegate {
@@ -330,7 +330,7 @@ namespace EvvoTec {
             try {
                 if (P.HasRclone()) {
                     ProcessStartInfo psi = new ProcessStartInfo(P.Rclone, "config delete \"" + c.Name + "\" --config \"" + P.Conf + "\"");
-                    psi.CreateNoWindow = true; psi.UseShellExecute = false; Process.Start(psi).WaitForExit(5000);
+                    psi.CreateNoWindow = true; psi.UseShellExecute = false; using (Process p = Process.Start(psi)) p.WaitForExit(5000);
                 }
             } catch { }
             // The local sync folder and its files are kept. EnsureSyncJobs only drops the job and
