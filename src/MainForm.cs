@@ -558,7 +558,7 @@ namespace EvvoTec {
         }
 
         int Bisync(SyncJob j, bool resync, string log) {
-            Conn c = conns.FirstOrDefault(x => x.Name == j.Remote);
+            Conn c = conns.ToList().FirstOrDefault(x => x.Name == j.Remote);
             string rem = j.Remote + ":" + j.RemotePath;
             string args = "bisync \"" + rem + "\" \"" + j.Local.TrimEnd('\\') + "\" --config \"" + P.Conf + "\"" +
                 " --resilient --recover --max-lock 10m --create-empty-src-dirs" +
@@ -578,7 +578,7 @@ namespace EvvoTec {
             j.Running = true;
             string lastErr = "";
             try {
-                if (!conns.Any(c => c.Name == j.Remote)) throw new Exception("A nuvem \"" + j.Remote + "\" foi removida.");
+                if (!conns.ToList().Any(c => c.Name == j.Remote)) throw new Exception("A nuvem \"" + j.Remote + "\" foi removida.");
                 Directory.CreateDirectory(P.LogDir);
                 Directory.CreateDirectory(j.Local);
                 string log = Path.Combine(P.LogDir, "sync-" + j.Name + ".log");
