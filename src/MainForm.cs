@@ -604,9 +604,10 @@ namespace EvvoTec {
                 // run already has --resync, so it is never retried this way.
                 if (code == 2 && !firstTime) code = Bisync(j, true, log); // pediu resync
                 if (code == 0) {
-                    // The marker is written only after a successful run. A first sync that fails
-                    // keeps firstTime true, so the next try does the mkdir and --resync again.
-                    File.WriteAllText(initFile, "1");
+                    // The marker is written only after a successful run of a job still listed, so a
+                    // cloud removed meanwhile and added again starts with a resync. A first sync that
+                    // fails keeps firstTime true, so the next try does the mkdir and --resync again.
+                    if (jobs.Contains(j)) File.WriteAllText(initFile, "1");
                     j.LastOk = DateTime.Now; j.Failed = false; j.Fails = 0; j.LastError = "";
                     if (firstTime) BeginInvoke((Action)delegate { tray.ShowBalloonTip(4000, "EvvoTec", "\"" + j.Name + "\" sincronizada. Daqui para frente ela se mantém em dia sozinha.", ToolTipIcon.Info); });
                 } else {
