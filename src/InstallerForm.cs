@@ -16,12 +16,12 @@ namespace EvvoTec
     {
         List<Btn> btns = new List<Btn>();
         List<Orb> orbs = new List<Orb>();
-        List<Conf> confs = new List<Conf>();
+        List<Confetti> confetti = new List<Confetti>();
         Random rnd = new Random();
         Timer timer = new Timer();
         Font fTitulo = new Font("Segoe UI", 18f, FontStyle.Bold), fTexto = new Font("Segoe UI", 10f), fBotao = new Font("Segoe UI", 10f, FontStyle.Bold);
         int page;
-        float t, tConf;
+        float t, tConfetti;
 
         public InstallerForm()
         {
@@ -63,8 +63,8 @@ namespace EvvoTec
             }
             Color[] cores = { Color.Gold, Color.DeepSkyBlue, Color.HotPink, Color.LimeGreen, Color.Orange };
             for (int i = 0; i < 80; i++)
-                confs.Add(new Conf { X = rnd.Next(560), Y0 = -rnd.Next(360), Vy = 60 + rnd.Next(90), Sway = 8 + rnd.Next(20), Ph = (float)(rnd.NextDouble() * 6.28), Size = 5 + rnd.Next(6), Rot = rnd.Next(360), RotSp = rnd.Next(-8, 9), C = cores[i % cores.Length] });
-            page = 1; tConf = 0; Invalidate();
+                confetti.Add(new Confetti { X = rnd.Next(560), Y0 = -rnd.Next(360), Vy = 60 + rnd.Next(90), Sway = 8 + rnd.Next(20), Ph = (float)(rnd.NextDouble() * 6.28), Size = 5 + rnd.Next(6), Rot = rnd.Next(360), RotSp = rnd.Next(-8, 9), C = cores[i % cores.Length] });
+            page = 1; tConfetti = 0; Invalidate();
         }
 
         void Open()
@@ -75,7 +75,7 @@ namespace EvvoTec
 
         void Step()
         {
-            t += 0.03f; tConf += 0.03f;
+            t += 0.03f; tConfetti += 0.03f;
             foreach (Orb o in orbs)
             {
                 o.X += o.Sp; o.Y += (float)Math.Sin(t + o.Ph) * o.Sp;
@@ -83,7 +83,7 @@ namespace EvvoTec
             }
             Point m = PointToClient(Cursor.Position);
             foreach (Btn b in btns) b.Hover += ((b.Page == page && b.R.Contains(m) ? 1 : 0) - b.Hover) * 0.2;
-            foreach (Conf c in confs) c.Rot += c.RotSp;
+            foreach (Confetti c in confetti) c.Rot += c.RotSp;
             Invalidate();
         }
 
@@ -102,10 +102,10 @@ namespace EvvoTec
             g.DrawString(titulo, fTitulo, Brushes.White, 28, 28);
             g.DrawString(texto, fTexto, Brushes.Gainsboro, new RectangleF(30, 80, 500, 200));
 
-            foreach (Conf c in confs)
+            foreach (Confetti c in confetti)
             {
-                float y = (c.Y0 + c.Vy * tConf) % (ClientSize.Height + 40);
-                g.TranslateTransform(c.X + (float)Math.Sin(tConf * 3 + c.Ph) * c.Sway, y);
+                float y = (c.Y0 + c.Vy * tConfetti) % (ClientSize.Height + 40);
+                g.TranslateTransform(c.X + (float)Math.Sin(tConfetti * 3 + c.Ph) * c.Sway, y);
                 g.RotateTransform(c.Rot);
                 using (SolidBrush b = new SolidBrush(c.C)) g.FillRectangle(b, -c.Size / 2, -c.Size / 4, c.Size, c.Size / 2);
                 g.ResetTransform();

@@ -79,5 +79,5 @@ namespace EvvoTec
     // Elementos clicaveis (com hover animado).
     class Btn { public Rectangle R; public string Text; public bool Primary; public int Page; public Action Click; public double Hover; }
     class Orb { public float X, Y, R, Sp, Ph; public Color C; }
-    class Conf { public float X, Y0, Vy, Sway, Ph, Size, Rot, RotSp; public Color C; }
+    class Confetti { public float X, Y0, Vy, Sway, Ph, Size, Rot, RotSp; public Color C; }
 }
