@@ -222,9 +222,9 @@ namespace EvvoTec
             Prov.SetBounds(140, y, 230, 24); Prov.SelectedIndexChanged += delegate { if (NameBox.Text == "" || provs.Any(p => p[0].Split(' ')[0] == NameBox.Text)) NameBox.Text = provs[Prov.SelectedIndex][0].Split(' ')[0]; };
             Controls.Add(Prov); y += 38;
             Controls.Add(new Label { Text = "Nome da unidade:", Left = 15, Top = y+3, Width = 120 });
-            // The final text is "Google", the first word of the default provider, so the rule
+            // The text starts as "Google", the first word of the default provider, so the rule
             // above treats it as untouched.
-            NameBox.Text = "GoogleDrive"; NameBox.SetBounds(140, y, 230, 24); Controls.Add(NameBox); NameBox.Text = "Google"; y += 38;
+            NameBox.SetBounds(140, y, 230, 24); Controls.Add(NameBox); NameBox.Text = "Google"; y += 38;
             Controls.Add(new Label { Text = "Letra da unidade:", Left = 15, Top = y+3, Width = 120 });
             foreach (var L in freeLetters) Letter.Items.Add(L + ":");
             // Setting SelectedIndex to 0 throws when freeLetters is empty, so the caller must pass
