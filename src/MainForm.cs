@@ -455,12 +455,12 @@ namespace EvvoTec {
             // Pisca o azul enquanto sincroniza
             System.Windows.Forms.Timer blinkT = new System.Windows.Forms.Timer();
             blinkT.Interval = 500;
-            blinkT.Tick += new EventHandler(delegate(object s, EventArgs e) {
+            blinkT.Tick += delegate(object s, EventArgs e) {
                 blink = !blink;
                 // Only the blink timer sets the icon while a job is running. UpdateSyncUi leaves
                 // ic null in that state so the two timers do not fight over it.
                 if (jobs.Any(j => j.Running)) tray.Icon = blink ? icSync1 : icSync2;
-            });
+            };
             blinkT.Start();
 
             worker = new Thread(SyncLoop);
