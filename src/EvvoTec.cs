@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-// ===== EvvoTec Sincronizacao =====
 namespace EvvoTec
 {
     internal class SyncJob
