@@ -619,7 +619,7 @@ namespace EvvoTec {
             } catch (Exception ex) {
                 j.Fails++;
                 j.LastError = ex.Message;
-                // Read before Fails is raised: the failure balloon shows only on the run that
+                // Read before Failed is set: the failure balloon shows only on the run that
                 // first marks the job Failed, so a job that keeps failing does not raise a new
                 // balloon every two minutes.
                 bool shouldNotify = !j.Failed;
